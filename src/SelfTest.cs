@@ -55,7 +55,7 @@ static class SelfTest
                 using var d = JsonDocument.Parse(json);
                 // Only the player's spectrum is kept. A message without it leaves lastSpectrum as
                 // it was.
-                if (d.RootElement.GetProperty("spectra").TryGetProperty("powershell.exe", out var sp))
+                if (d.RootElement.GetProperty("spectrum").TryGetProperty("powershell.exe", out var sp))
                     lastSpectrum = sp.EnumerateArray().Select(x => x.GetInt32()).ToArray();
             };
             // Clears first, then waits 400 ms, so the peak comes only from messages after the
