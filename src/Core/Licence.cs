@@ -18,7 +18,7 @@ namespace SoundManager.Core;
 
 public sealed class Licence : IDisposable
 {
-    private readonly string server = "https://activation.example";
+    private readonly string server = Environment.GetEnvironmentVariable("SOUNDMANAGER_SERVER") ?? DefaultServer;
 
     private const string DefaultServer = "https://activation.example";
     private const string DefaultServerKey =
