@@ -13,7 +13,7 @@ internal static class Setup
     private const string UninstallKey =
         @"Software\Microsoft\Windows\CurrentVersion\Uninstall\SoundManager";
 
-    private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    internal const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string PluginFolder = "de.syrotor.soundmanager.sdPlugin";
 
     public sealed class Options

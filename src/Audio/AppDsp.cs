@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace SoundManager.Audio;
 
@@ -20,7 +21,8 @@ internal sealed class AppDsp
     // Level: rides the gain towards -20 dB RMS, at most ±12 dB.
     private const float LevelTargetDb = -20f;
 
-    private readonly Biquad[] left = NewBank(), right = NewBank();
+    private readonly Biquad[] left = Enumerable.Range(0, 10).Select(_ => new Biquad()).ToArray();
+    private readonly Biquad[] right = Enumerable.Range(0, 10).Select(_ => new Biquad()).ToArray();
     /// <summary>
     /// Configure swaps in a whole settings object, and Process reads it once per block, so a block
     /// never mixes old and new flags.
@@ -36,13 +38,6 @@ internal sealed class AppDsp
     private float nightDb;
     // level: RMS tracker and the gain riding on it
     private float levelRms = 0.01f, levelGain = 1f;
-
-    private static Biquad[] NewBank()
-    {
-        var bank = new Biquad[10];
-        for (int i = 0; i < bank.Length; i++) bank[i] = new Biquad();
-        return bank;
-    }
 
     public void Configure(bool eqOn, float[]? eq, float preamp, float balance, bool mono, bool night, bool level)
     {

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Reflection;
 using SoundManager.Core;
 using SoundManager.Ui;
 using Xunit;
@@ -56,8 +55,7 @@ public class SetupTests
                 using (var s = new StreamWriter(w.CreateEntry(name).Open())) s.Write(name);
         ms.Position = 0;
         using var zip = new ZipArchive(ms);
-        typeof(Setup).GetMethod("ExtractFolder", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, new object[] { zip, "wwwroot/", dest });
+        TestSetup.ExtractFolder(zip, "wwwroot/", dest);
 
         Assert.True(File.Exists(Path.Combine(dest, "a", "ok.txt")));
         Assert.False(File.Exists(Path.Combine(root, "evil.txt")));

@@ -20,12 +20,7 @@ public class StreamDeckTests
     {
         var dir = TestSetup.TempDir();
         using (var zip = new ZipArchive(typeof(Setup).Assembly.GetManifestResourceStream("payload.zip")!))
-            foreach (var e in zip.Entries.Where(e => e.FullName.StartsWith("streamdeck/") && !e.FullName.EndsWith("/")))
-            {
-                var target = Path.Combine(dir, e.FullName["streamdeck/".Length..]);
-                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                e.ExtractToFile(target);
-            }
+            TestSetup.ExtractFolder(zip, "streamdeck/", dir);
 
         using var api = new ApiServer();
         var activated = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -1,3 +1,5 @@
+using System.IO.Compression;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Xunit;
 
@@ -23,6 +25,11 @@ static class TestSetup
         Directory.CreateDirectory(dir);
         return dir;
     }
+
+    /// <summary>Setup.ExtractFolder, the one that Install uses.</summary>
+    public static void ExtractFolder(ZipArchive zip, string prefix, string dest) =>
+        typeof(Setup).GetMethod("ExtractFolder", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object[] { zip, prefix, dest });
 
     /// <summary>Polls until the condition holds, or fails after the timeout.</summary>
     public static void Until(Func<bool> condition, int ms = 5000)
