@@ -101,6 +101,14 @@ function setMeter(id, v) {
   if (el) el.style.width = Math.min(100, Math.sqrt(Math.max(0, v)) * 100) + '%';
 }
 
+/** A key named as WPF's Key enum reads it. Letters and digits come from the virtual key, which follows
+ *  the layout as RegisterHotKey does (Z on a German keyboard); the rest by position: ArrowUp → Up,
+ *  F5, Space, Numpad1 and Home pass as they are. */
+function keyName(e) {
+  const vk = String.fromCharCode(e.keyCode);
+  return /^[0-9A-Z]$/.test(vk) ? vk : e.code.replace(/^(Digit|Key|Arrow)/, '');
+}
+
 /** An input that takes a key combination such as "Ctrl+Alt+1"; Backspace clears it. */
 function hotkeyInput(value, onset, placeholder) {
   return h('input', {
@@ -111,11 +119,9 @@ function hotkeyInput(value, onset, placeholder) {
       if (e.key === 'Backspace' || e.key === 'Delete') { e.target.value = ''; onset(null); return; }
       if (['Control', 'Alt', 'Shift', 'Meta'].includes(e.key)) return;
       const mods = [e.ctrlKey && 'Ctrl', e.altKey && 'Alt', e.shiftKey && 'Shift', e.metaKey && 'Win'].filter(Boolean);
-      // A shortcut needs a modifier. The key is named as WPF's Key enum reads it: Digit1 → 1,
-      // KeyA → A, ArrowUp → Up; F5, Space, Numpad1 and Home pass as they are.
+      // A shortcut needs a modifier.
       if (!mods.length) return;
-      const key = e.code.replace(/^(Digit|Key|Arrow)/, '');
-      e.target.value = [...mods, key].join('+');
+      e.target.value = [...mods, keyName(e)].join('+');
       onset(e.target.value);
     },
   });

@@ -27,6 +27,9 @@ function go(p) {
   document.getElementById('main').scrollTop = 0;
 }
 
+// A hidden window shows no meter either: let the mic go, and take it again when the page shows.
+document.addEventListener('visibilitychange', () => { if (page === 'mic') send('mic.watch', { on: !document.hidden }); });
+
 function draw() {
   document.documentElement.lang = lang;
   const s = SM.state;
@@ -345,7 +348,7 @@ function renderMic() {
         select([['open', T('Offen', 'Open')], ['ptt', T('Push-to-Talk', 'Push to talk')], ['ptm', T('Push-to-Mute', 'Push to mute')]], c.mode, (v) => set({ mode: v })),
         c.mode !== 'open' && h('input', { class: 'hotkey', readOnly: true, value: c.talkKeyName || '', placeholder: T('Taste drücken', 'Press a key'),
           // The key code is Windows' virtual-key code, which the tick polls.
-          onkeydown: (e) => { e.preventDefault(); if (e.key === 'Escape') { e.target.blur(); return; } e.target.value = e.code || e.key; set({ talkKey: e.keyCode, talkKeyName: e.code || e.key }); } })),
+          onkeydown: (e) => { e.preventDefault(); if (e.key === 'Escape') { e.target.blur(); return; } e.target.value = keyName(e) || e.key; set({ talkKey: e.keyCode, talkKeyName: e.target.value }); } })),
       h('div', { class: 'row' }, h('span', { class: 'grow', text: T('Tastenkürzel Stumm', 'Mute hotkey') }), hotkeyInput(c.muteHotkey, (v) => set({ muteHotkey: v })))),
     h('section', { class: 'card' },
       h('div', { class: 'row wrap' }, h('span', { class: 'grow', text: T('Voreinstellung', 'Preset') }),
@@ -426,7 +429,7 @@ on((m) => {
   else if (m.type === 'profileSwitched') toast(T('Profil: ', 'Profile: ') + m.name);
   // mic.watch only reaches a running engine: ask again whenever one comes up.
   const up = engineUp();
-  if (up && !wasUp && page === 'mic') send('mic.watch', { on: true });
+  if (up && !wasUp && page === 'mic' && !document.hidden) send('mic.watch', { on: true });
   wasUp = up;
   paint();
 });

@@ -126,6 +126,9 @@ test('profiles: activate, create, rename, hotkey, delete, export, import; failed
   await api.sent('profile.rename', { id: 'p2', name: 'Office' });
   await work.locator('input.hotkey').press('Control+Alt+Digit2');
   await api.sent('profile.hotkey', { id: 'p2', hotkey: 'Ctrl+Alt+2' });
+  // On a German keyboard the key labelled Z sits where the US Y does: it is recorded as Z.
+  await work.locator('input.hotkey').dispatchEvent('keydown', { code: 'KeyY', key: 'z', keyCode: 90, ctrlKey: true, altKey: true });
+  await api.sent('profile.hotkey', { id: 'p2', hotkey: 'Ctrl+Alt+Z' });
   await work.getByRole('button', { name: 'Export …' }).click();
   await api.sent('profile.export', { id: 'p2' });
   await work.getByRole('button', { name: 'Delete' }).click();
@@ -196,6 +199,11 @@ test('settings: every field, sink choice, fallback order, pill test and pop-ups'
 test('microphone: watched only while shown; device, volume, mute, mode, presets, chain, monitor, output, test, calibrate, meters', async () => {
   const { api, page, done } = await main('mic');
   await api.sent('mic.watch', { on: true });
+  // A hidden window lets the microphone go.
+  await page.evaluate(() => { Object.defineProperty(document, 'hidden', { value: true, configurable: true }); document.dispatchEvent(new Event('visibilitychange')); });
+  await api.sent('mic.watch', { on: false });
+  await page.evaluate(() => { delete document.hidden; document.dispatchEvent(new Event('visibilitychange')); });
+  api.got.length = 0;
   await page.locator('select').first().selectOption('m1');
   await api.sent('mic.set', { deviceId: 'm1' });
   await page.getByRole('button', { name: 'Make Windows default' }).click();
