@@ -32,7 +32,7 @@ internal sealed class MicChain
     private long gateHeldUntil, samples;
 
     // compressor state
-    private float compEnvDb = -90f;
+    private float compEnvDb = 0f;
 
     // AGC
     private float agcRms = 0.01f, agcGain = 1f;

@@ -1,4 +1,5 @@
 using SoundManager.Audio;
+using SoundManager.Core;
 using Xunit;
 
 namespace SoundManager.Tests;
@@ -186,5 +187,21 @@ public class RouteBufferTests
         rb.MixInto(six, 10, 6, 48000);
         Assert.True(six[0] > 0);
         Assert.All(six.Where((_, i) => i % 6 > 1), v => Assert.Equal(0f, v));
+    }
+}
+
+public class MicChainTests
+{
+    [Fact]
+    public void CompressorStartsWithoutGainReduction()
+    {
+        // A quiet voice, far under the threshold: only the makeup gain applies, from the first sample.
+        var chain = new MicChain(48000);
+        var s = new MicSettings { Comp = true, Limiter = false };
+        chain.Configure(s);
+        var x = Enumerable.Repeat(0.01f, 480).ToArray();
+        chain.Process(x, x.Length);
+        float makeup = (float)Math.Pow(10, s.CompMakeupDb / 20);
+        Assert.All(x, v => Assert.Equal(0.01f * makeup, v, 4));
     }
 }
