@@ -75,7 +75,7 @@ internal class WebWindow : Window
 		core.NavigationStarting += (_, e) =>
 		{
 			// Cancels any navigation that leaves the virtual host.
-			if (!e.Uri.StartsWith("https://app.soundmanager")) e.Cancel = true;
+			if (!e.Uri.StartsWith("https://app.soundmanager/")) e.Cancel = true;
 		};
 		var initialPage = Environment.GetEnvironmentVariable("SOUNDMANAGER_PAGE");
 		core.Navigate($"https://app.soundmanager/{page}" +
