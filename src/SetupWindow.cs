@@ -130,13 +130,15 @@ internal sealed class SetupWindow : Window
             st.BeginAnimation(ScaleTransform.ScaleXProperty, a);
             st.BeginAnimation(ScaleTransform.ScaleYProperty, a);
         }
+        bool pressed = false;
         b.MouseEnter += (_, _) => Tint(primary ? Color.FromRgb(0xD8, 0xFF, 0x3A) : Color.FromRgb(0x30, 0x36, 0x3C));
-        b.MouseLeave += (_, _) => { Tint(primary ? Lime : Raised); Squash(1); };
+        b.MouseLeave += (_, _) => { Tint(primary ? Lime : Raised); Squash(1); pressed = false; };
         // Handled so the press does not reach the card's drag handler. DragMove would otherwise
         // take the mouse and the release would never arrive here.
-        b.MouseLeftButtonDown += (_, e) => { Squash(0.96); e.Handled = true; };
-        // The click fires on release over the button.
-        b.MouseLeftButtonUp += (_, e) => { Squash(1); click(); };
+        b.MouseLeftButtonDown += (_, e) => { Squash(0.96); pressed = true; e.Handled = true; };
+        // The click fires on release over the button, and only after a press on it: a release
+        // left over from a press elsewhere (a list that closed under the pointer) does nothing.
+        b.MouseLeftButtonUp += (_, e) => { Squash(1); if (pressed) { pressed = false; click(); } };
         return b;
     }
 
@@ -399,9 +401,10 @@ internal sealed class SetupWindow : Window
         var ok = Button(Lang.T("Entfernen", "Remove"), true, () => Run(() => Setup.Uninstall(keepSettings, Report), () =>
         {
             Header(Lang.T("Entfernt", "Removed"), Lang.T("SoundManager ist nicht mehr auf diesem PC.", "SoundManager is no longer on this PC."));
-            // The install directory is handed to Setup for later removal only when the user closes
-            // after a successful removal.
-            body.Children.Add(Button(Lang.T("Schließen", "Close"), true, () => { Setup.RemoveInstallDirLater(); Close(); }));
+            // The install directory is handed to Setup for later removal only when the window
+            // closes after a successful removal, by this button or the header's close.
+            Closed += (_, _) => Setup.RemoveInstallDirLater();
+            body.Children.Add(Button(Lang.T("Schließen", "Close"), true, Close));
         }));
         Grid.SetColumn(ok, 2);
         row.Children.Add(cancel);
