@@ -818,9 +818,10 @@ public sealed class AudioEngine : IMMNotificationClient, IDisposable
             if (Usable(p.GlobalDeviceId) && p.GlobalDeviceId != defaultId)
                 try { AppRouting.SetDefaultDevice(p.GlobalDeviceId!); } catch { }
         }
-        // Cleared so the new profile's volumes are applied and ducking re-reads its bases.
+        // Cleared so the new profile's volumes are applied, and ducking re-reads the bases that
+        // they replace. A base with no stored volume stays: while ducked, the session reads low.
         volumeApplied.Clear();
-        duckBase.Clear();
+        foreach (var (key, rule) in p.Apps) if (rule.Volume is not null) duckBase.Remove(key);
         saveAt = clock.ElapsedMilliseconds + 400;
         dirty = true;
         // Re-activating the active profile by hand still reports, while an automation does so only
