@@ -41,6 +41,7 @@ internal sealed class AppPipeline : IDisposable
     void Run()
     {
         IAudioClient raw = null;
+        IAudioCaptureClient cap = null;
         IntPtr fmtPtr = IntPtr.Zero;
         using var evt = new AutoResetEvent(false);
         try
@@ -60,7 +61,7 @@ internal sealed class AppPipeline : IDisposable
             Guid iid = typeof(IAudioCaptureClient).GUID;
             rc = raw.GetService(ref iid, out object svc);
             if (rc != 0) throw new COMException("capture service", rc);
-            var cap = (IAudioCaptureClient)svc;
+            cap = (IAudioCaptureClient)svc;
             raw.Start();
 
             // 96000 floats is one second of 48 kHz stereo. Larger packets are truncated to this.
@@ -110,6 +111,10 @@ internal sealed class AppPipeline : IDisposable
         finally
         {
             if (fmtPtr != IntPtr.Zero) Marshal.FreeHGlobal(fmtPtr);
+            if (cap != null)
+            {
+                try { Marshal.ReleaseComObject(cap); } catch { }
+            }
             if (raw != null)
             {
                 try { Marshal.ReleaseComObject(raw); } catch { }

@@ -844,9 +844,9 @@ public sealed class AudioEngine : IMMNotificationClient, IDisposable
             {
                 var reader = new WaveFileReader(new MemoryStream(wav));
                 var o = new WasapiOut(dev, AudioClientShareMode.Shared, false, 80);
+                sounds.Add(o); sounds.Add(reader);
                 o.Init(reader);
                 o.Play();
-                sounds.Add(o); sounds.Add(reader);
             }
             catch (Exception ex) { Log?.Invoke("sound: " + ex.Message); }
         });
