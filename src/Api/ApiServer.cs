@@ -4,7 +4,6 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using TN = System.Threading.Tasks.Task;
 using SoundManager.Audio;
 using SoundManager.Core;
 
@@ -93,7 +92,7 @@ public sealed class ApiServer : IDisposable
 
   HttpListener? listener;
 
-  async TN AcceptLoop()
+  async Task AcceptLoop()
   {
     while (!cts.IsCancellationRequested)
     {
@@ -106,7 +105,7 @@ public sealed class ApiServer : IDisposable
     }
   }
 
-  async TN Handle(HttpListenerContext ctx)
+  async Task Handle(HttpListenerContext ctx)
   {
     try
     {
@@ -158,7 +157,7 @@ public sealed class ApiServer : IDisposable
     catch { try { ctx.Response.Abort(); } catch { } }
   }
 
-  async TN ReceiveLoop(Client c)
+  async Task ReceiveLoop(Client c)
   {
     var buf = new byte[64 * 1024];
     var ms = new MemoryStream();
@@ -179,7 +178,7 @@ public sealed class ApiServer : IDisposable
     }
   }
 
-  async TN Send(Client c, string json, bool droppable)
+  async Task Send(Client c, string json, bool droppable)
   {
     if (c.Ws.State != WebSocketState.Open) return;
     // A busy client loses level frames instead of queueing them.
