@@ -28,11 +28,11 @@ internal static class Native
 		DwmSetWindowAttribute(h, 34, ref border, 4);    // DWMWA_BORDER_COLOR
 	}
 
-	private const int GwlExstyle = -20;
-	private const int WsExnoactivate = 0x8000000;
-	private const int WsExToolwindow = 0x80;
+	private const int GwlExStyle = -20;
+	private const int WsExNoActivate = 0x8000000;
+	private const int WsExToolWindow = 0x80;
 	private const int WsExTransparent = 0x20;
-	private const uint MonitorDefaultToNullest = 2;
+	private const uint MonitorDefaultToNearest = 2;
 
 	[DllImport("user32.dll")] private static extern bool SetWindowPos(nint hwnd, nint after, int x, int y, int cx, int cy, uint flags);
 	[DllImport("shcore.dll")] private static extern int GetDpiForMonitor(nint monitor, int type, out uint dpiX, out uint dpiY);
@@ -43,13 +43,13 @@ internal static class Native
 	{
 		var h = new WindowInteropHelper(w).EnsureHandle();
 		// ORs into the current extended style so the bits already set are kept.
-		SetWindowLong(h, GwlExstyle, GetWindowLong(h, GwlExstyle) | WsExnoactivate | WsExToolwindow | WsExTransparent);
+		SetWindowLong(h, GwlExStyle, GetWindowLong(h, GwlExStyle) | WsExNoActivate | WsExToolWindow | WsExTransparent);
 	}
 
 	public static void HideFromAltTab(Window w)
 	{
 		var h = new WindowInteropHelper(w).EnsureHandle();
-		SetWindowLong(h, GwlExstyle, GetWindowLong(h, GwlExstyle) | WsExToolwindow);
+		SetWindowLong(h, GwlExStyle, GetWindowLong(h, GwlExStyle) | WsExToolWindow);
 	}
 
 	/// <summary>Scale factor of the monitor under a physical-pixel point.</summary>
@@ -58,7 +58,7 @@ internal static class Native
 		// Any failure, such as a missing shcore entry point, falls back to scale 1.
 		try
 		{
-			var monitor = MonitorFromPoint(px, MonitorDefaultToNullest);
+			var monitor = MonitorFromPoint(px, MonitorDefaultToNearest);
 			// A zero return means success; 96 DPI is scale 1, so 144 DPI gives 1.5.
 			if (GetDpiForMonitor(monitor, 0, out var dpiX, out _) == 0) return dpiX / 96.0;
 		}
