@@ -73,8 +73,8 @@ static class SelfTest
             Thread.Sleep(2500);
 
             // First check: the engine has made the pass-through the default device.
-            var capture = new MMDeviceEnumerator().GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
-            Line("1 engine owns default: " + (capture.ID == sink.ID));   // pass-through = default
+            var defaultNow = new MMDeviceEnumerator().GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            Line("1 engine owns default: " + (defaultNow.ID == sink.ID));   // pass-through = default
 
             var tone = Path.Combine(Path.GetTempPath(), "soundmanager-selftest.wav");
             WriteTone(tone);

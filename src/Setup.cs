@@ -96,23 +96,23 @@ internal static class Setup
             progress(0.65, Lang.T("Richte Stream Deck ein", "Setting up Stream Deck"));
             // The executable path is read before the kill because it cannot be read once the
             // process has exited, and it is needed to restart Stream Deck.
-            var codecRunning = Process.GetProcessesByName("StreamDeck").FirstOrDefault();
-            string? codecPath = null;
-            try { codecPath = codecRunning?.MainModule?.FileName; } catch { /* no rights */ }
-            if (codecRunning != null)
+            var deckRunning = Process.GetProcessesByName("StreamDeck").FirstOrDefault();
+            string? deckPath = null;
+            try { deckPath = deckRunning?.MainModule?.FileName; } catch { /* no rights */ }
+            if (deckRunning != null)
             {
                 // Stream Deck and its child processes are ended so the plugin folder is no longer
                 // in use when it is replaced.
-                try { codecRunning.Kill(true); codecRunning.WaitForExit(5000); }
+                try { deckRunning.Kill(true); deckRunning.WaitForExit(5000); }
                 catch { /* best effort */ }
             }
             var dest = Path.Combine(StreamDeckPlugins, PluginFolder);
             try { if (Directory.Exists(dest)) Directory.Delete(dest, true); }
             catch { /* no rights */ }
             ExtractFolder(zip, "streamdeck/", dest);
-            if (codecPath != null)
+            if (deckPath != null)
             {
-                try { Process.Start(new ProcessStartInfo(codecPath) { UseShellExecute = true }); }
+                try { Process.Start(new ProcessStartInfo(deckPath) { UseShellExecute = true }); }
                 catch { /* best effort */ }
             }
         }

@@ -991,11 +991,11 @@ public sealed class AudioEngine : IMMNotificationClient, IDisposable
         {
             var se = sink.AudioEndpointVolume;
             var te = target.AudioEndpointVolume;
-            float device = se.MasterVolumeLevelScalar, soon = te.MasterVolumeLevelScalar;
+            float sinkVol = se.MasterVolumeLevelScalar, heardVol = te.MasterVolumeLevelScalar;
             // mutedSink == sinkId with the sink reporting unmuted means someone unmuted it by hand
             // after MuteSink ran; the branches below read that as a mute toggle meant for the
             // listened device.
-            bool muteSink = mutedSink == sinkId && !se.Mute;
+            bool sinkUnmuted = mutedSink == sinkId && !se.Mute;
             // The branches are checked in this order, so when both sides moved since the last tick
             // the sink's value wins and the listened device's change is overwritten. A change
             // counts only when it differs from mirrorVol by more than 0.004, which absorbs the
@@ -1004,26 +1004,26 @@ public sealed class AudioEngine : IMMNotificationClient, IDisposable
             {
                 // Adopt the device as-is: a later read of the driver must never
                 // overwrite what was just heard there.
-                se.MasterVolumeLevelScalar = soon;
-                mirrorFor = globalId; mirrorVol = soon;
+                se.MasterVolumeLevelScalar = heardVol;
+                mirrorFor = globalId; mirrorVol = heardVol;
             }
-            else if (Math.Abs(device - mirrorVol) > 0.004f)
+            else if (Math.Abs(sinkVol - mirrorVol) > 0.004f)
             {
-                te.MasterVolumeLevelScalar = device;
+                te.MasterVolumeLevelScalar = sinkVol;
                 // A volume move that arrives together with a hand-made unmute also unmutes the
                 // listened device, so raising the sink from a muted state is heard.
-                if (muteSink && te.Mute) te.Mute = false;
-                mirrorVol = device;
+                if (sinkUnmuted && te.Mute) te.Mute = false;
+                mirrorVol = sinkVol;
                 dirty = true;
             }
-            else if (muteSink)
+            else if (sinkUnmuted)
             {
                 // The sink's mute was toggled by hand: pass that on to the device we
                 // listen on; the sink is muted again below.
                 te.Mute = !te.Mute;
                 dirty = true;
             }
-            else if (Math.Abs(soon - mirrorVol) > 0.004f) { se.MasterVolumeLevelScalar = soon; mirrorVol = soon; }
+            else if (Math.Abs(heardVol - mirrorVol) > 0.004f) { se.MasterVolumeLevelScalar = heardVol; mirrorVol = heardVol; }
         }
         catch { }
         // Runs after every mirror step, so any unmute of the sink lasts at most one meter tick.

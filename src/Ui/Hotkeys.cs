@@ -111,10 +111,10 @@ internal sealed class VolumeKeys : IDisposable
 			var vk = Marshal.ReadInt32(lParam);
 			if (vk is 0xAF or 0xAE or 0xAD)
 			{
-				var up = wParam.ToInt32();
+				var message = wParam.ToInt32();
 				// Only press messages raise Pressed; the release is swallowed too, without a
 				// callback.
-				if (up is 0x0100 or 0x0104)
+				if (message is 0x0100 or 0x0104)
 				{
 					// A throwing handler must not escape the hook callback.
 					try { Pressed?.Invoke(vk == 0xAF ? 1 : vk == 0xAE ? -1 : 0); } catch { }

@@ -216,12 +216,12 @@ internal sealed class PopupWindow : WebWindow
 		// cursor.
 		var area = (atTray ? System.Windows.Forms.Screen.PrimaryScreen! : System.Windows.Forms.Screen.FromPoint(cursor)).WorkingArea;
 		// Positions are device pixels; the window's DIP size scales per monitor.
-		var dpi = Native.ScaleAt(new(area.Left + area.Width / 2, area.Top + area.Height / 2));
+		var scale = Native.ScaleAt(new(area.Left + area.Width / 2, area.Top + area.Height / 2));
 		// For example, 360 DIP at scale 1.5 is 540 px, and the 12 DIP margin becomes 18 px.
-		var px = (int)(Width * dpi);
-		var py = (int)(Height * dpi);
+		var px = (int)(Width * scale);
+		var py = (int)(Height * scale);
 		const int marginDip = 12;
-		var margin = (int)(marginDip * dpi);
+		var margin = (int)(marginDip * scale);
 		int x = area.Right - px - margin, y = area.Bottom - py - margin;
 		if (!atTray)
 		{
