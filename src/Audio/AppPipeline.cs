@@ -6,7 +6,7 @@ using NAudio.Dsp;
 namespace SoundManager.Audio;
 
 /// <summary>
-/// Bir prosesin audio-su: PROCESS_LOOPBACK tutuşu → DSP → marşrutlar, üstəlik canlı spektr.
+/// One process's audio: PROCESS_LOOPBACK capture → DSP → routes, plus a live spectrum.
 /// </summary>
 internal sealed class AppPipeline : IDisposable
 {
@@ -85,7 +85,7 @@ internal sealed class AppPipeline : IDisposable
                     // assigning a new array.
                     foreach (var r in routes) r.Write(buf, samples);
 
-                    // mono tap — spektr üçün
+                    // mono tap — for the spectrum
                     int tp = tapPos;
                     bool active = false;
                     for (int i = 0; i < samples; i += 2)
@@ -141,14 +141,14 @@ internal sealed class AppPipeline : IDisposable
             double f = 45.0 * Math.Pow(16000.0 / 45.0, b / (double)SpectrumBands);
             e[b] = Math.Clamp((int)Math.Round(f * FftSize / 48000.0), 1, FftSize / 2 - 1);
         }
-        // bassda boş band qalmasın — hər band ən azı bir bin
+        // no empty band in the bass — every band gets at least one bin
         for (int b = 1; b <= SpectrumBands; b++) if (e[b] <= e[b - 1]) e[b] = e[b - 1] + 1;
         return e;
     }
     readonly Complex[] fft = new Complex[FftSize];
     public int[] Spectrum()
     {
-        if (Environment.TickCount64 - Volatile.Read(ref lastSound) > 400) return null; // səs yoxdursa spektr yoxdur
+        if (Environment.TickCount64 - Volatile.Read(ref lastSound) > 400) return null; // no sound, no spectrum
         int tp = tapPos;
         for (int i = 0; i < FftSize; i++)
         {

@@ -35,7 +35,7 @@ internal sealed class Biquad
         float y = b0 * x + z1;
         z1 = b1 * x - a1 * y + z2;
         z2 = b2 * x - a2 * y;
-        if (Math.Abs(z1) < 1e-20f) z1 = 0; // denormal qoruması
+        if (Math.Abs(z1) < 1e-20f) z1 = 0; // denormal guard
         if (Math.Abs(z2) < 1e-20f) z2 = 0;
         return y;
     }

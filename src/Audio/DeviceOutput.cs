@@ -7,8 +7,8 @@ using NAudio.Dmo;
 namespace SoundManager.Audio;
 
 /// <summary>
-/// Bir çıxış cihazı — marşrutları cihazın MixFormat-ında qarışdırır
-/// (MixFormat 32-bit float deyilsə, 48k stereo float).
+/// One output device — mixes its routes in the device's MixFormat
+/// (48k stereo float when the MixFormat is not 32-bit float).
 /// </summary>
 internal sealed class DeviceOutput : IWaveProvider, IDisposable
 {

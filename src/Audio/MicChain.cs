@@ -6,7 +6,7 @@ using SoundManager.Core;
 namespace SoundManager.Audio;
 
 /// <summary>
-/// Mikrofon zənciri — studiya kimi:
+/// Microphone chain — studio style:
 /// Gain → High-pass → Noise reduction → Noise gate → 10-band parametric EQ
 /// → Compressor (+makeup) → De-esser → AGC → Limiter.
 /// </summary>
@@ -168,7 +168,7 @@ internal sealed class MicChain
                 v *= Lin(-compEnvDb) * makeup;
             }
 
-            // de-esser — sibilans bandı
+            // de-esser — sibilance band
             if (c.DeEss)
             {
                 // lo + hi equals v exactly, so zero reduction leaves the sample unchanged.
@@ -197,7 +197,7 @@ internal sealed class MicChain
                 v *= agcGain;
             }
 
-            // Limiter — son divar
+            // Limiter — the last wall
             if (c.Limiter)
             {
                 float av2 = Math.Abs(v);
@@ -266,7 +266,7 @@ internal sealed class MicChain
         return readyAt < Hop ? ready[readyAt++] : 0; // warm-up
     }
 
-    /// Mikrofonun spektri — 32 loqarifmik band, 0..100.
+    /// Spectrum of the microphone — 32 logarithmic bands, 0..100.
     public int[] Spectrum()
     {
         // Starting at tapAt reads the ring from oldest to newest sample.
