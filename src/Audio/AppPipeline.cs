@@ -24,11 +24,11 @@ internal sealed class AppPipeline : IDisposable
     long lastSound;
 
     public readonly AppDsp Dsp = new();
-    volatile RouteBuffer[] routes = System.Array.Empty<RouteBuffer>();
+    volatile RouteBuffer[] routes = Array.Empty<RouteBuffer>();
     public RouteBuffer[] Routes
     {
         get => routes;
-        set => routes = value ?? System.Array.Empty<RouteBuffer>();
+        set => routes = value ?? Array.Empty<RouteBuffer>();
     }
 
     public AppPipeline(int pid)

@@ -25,17 +25,17 @@ public sealed class AudioEngine : IMMNotificationClient, IDisposable
     /// </summary>
     public const string SystemKey = "@system";
 
-    private static readonly string RestoreFile = System.IO.Path.Combine(Store.Dir, "restore.txt");
+    private static readonly string RestoreFile = Path.Combine(Store.Dir, "restore.txt");
 
     /// Leftovers from a crash: unmute the sink, put back the device, forget the file.
     public static void RestoreFromFile() { try
     {
-        if (!System.IO.File.Exists(RestoreFile)) return;
-        var lines = System.IO.File.ReadAllText(RestoreFile).Split('\n');
+        if (!File.Exists(RestoreFile)) return;
+        var lines = File.ReadAllText(RestoreFile).Split('\n');
         if (lines.Length > 1) Unmute(lines[1].Trim());
         string id = lines[0].Trim();
         if (id.Length > 0) AppRouting.SetDefaultDevice(id);
-        System.IO.File.Delete(RestoreFile);
+        File.Delete(RestoreFile);
     } catch { } }
 
     private readonly BlockingCollection<Action> queue = new();
@@ -247,7 +247,7 @@ public sealed class AudioEngine : IMMNotificationClient, IDisposable
         string key;
         // The key is the lower-case exe file name, so all processes of one program share one key
         // and one rule. If the process has ended, null is returned and its session is skipped.
-        if (path is not null) key = System.IO.Path.GetFileName(path).ToLowerInvariant();
+        if (path is not null) key = Path.GetFileName(path).ToLowerInvariant();
         else
         {
             try { key = Process.GetProcessById(pid).ProcessName.ToLowerInvariant() + ".exe"; }
@@ -260,7 +260,7 @@ public sealed class AudioEngine : IMMNotificationClient, IDisposable
 
     private static AppMeta ReadMeta(string key, string? path)
     {
-        var m = new AppMeta { Name = System.IO.Path.GetFileNameWithoutExtension(key) };
+        var m = new AppMeta { Name = Path.GetFileNameWithoutExtension(key) };
         // For example, "chrome.exe" becomes "Chrome". A file description or product name replaces
         // this only if it is at most 40 characters long.
         if (m.Name.Length > 0) m.Name = char.ToUpperInvariant(m.Name[0]) + m.Name[1..];
@@ -415,8 +415,8 @@ public sealed class AudioEngine : IMMNotificationClient, IDisposable
         {
             // Both values are written to the one file, so clearing only one of them must keep the
             // file.
-            if (restoreId is null && mutedSink is null) System.IO.File.Delete(RestoreFile);
-            else { System.IO.Directory.CreateDirectory(Store.Dir); System.IO.File.WriteAllText(RestoreFile, restoreId + "\n" + mutedSink); }
+            if (restoreId is null && mutedSink is null) File.Delete(RestoreFile);
+            else { Directory.CreateDirectory(Store.Dir); File.WriteAllText(RestoreFile, restoreId + "\n" + mutedSink); }
         } catch { }
     }
 
@@ -680,7 +680,7 @@ public sealed class AudioEngine : IMMNotificationClient, IDisposable
         if (string.IsNullOrEmpty(key) || key == SystemKey) return;
         Mutate(c =>
         {
-            var r = RuleFor(c, key, meta.TryGetValue(key, out var m) ? m.Name : null!);
+            var r = RuleFor(c, key, meta.TryGetValue(key, out var m) ? m.Name : null);
             edit(r);
             foreach (var route in r.Routes) // keep a readable name next to each device
                 if (route.DeviceName is null && devices.ContainsKey(route.DeviceId ?? ""))
@@ -697,7 +697,7 @@ public sealed class AudioEngine : IMMNotificationClient, IDisposable
             // saved.
             if (key != SystemKey)
             {
-                RuleFor(cfg, key, meta.TryGetValue(key, out var m) ? m.Name : null!).Volume = v;
+                RuleFor(cfg, key, meta.TryGetValue(key, out var m) ? m.Name : null).Volume = v;
                 saveAt = clock.ElapsedMilliseconds + 800;
             }
             // Dropping the base makes the next duck step scale from the new value.
@@ -713,7 +713,7 @@ public sealed class AudioEngine : IMMNotificationClient, IDisposable
     {
         Post(() =>
         {
-            if (key != SystemKey) { RuleFor(cfg, key, null!).Mute = mute; saveAt = clock.ElapsedMilliseconds + 800; }
+            if (key != SystemKey) { RuleFor(cfg, key, null).Mute = mute; saveAt = clock.ElapsedMilliseconds + 800; }
             foreach (var s in sessions.Where(x => x.Key == key))
                 try { s.Ctl.SimpleAudioVolume.Mute = mute; } catch { }
             dirty = true;
@@ -1094,7 +1094,7 @@ public sealed class AudioEngine : IMMNotificationClient, IDisposable
             type = "state", devices = devs, apps,
             profiles = cfg.Profiles.Select(x => new { id = x.Id, name = x.Name, hotkey = x.Hotkey, rules = x.Apps.Count(a => a.Value.Routes.Count > 0), global = x.GlobalDeviceName, desc = Describe(x) }),
             active = p.Id, defaultId = shownDefault, settings = cfg.Settings, automations = cfg.Automations,
-            sink = new { id = sinkId, name = sinkName, available = AppRouting.Available, owning = owning, fixedId = cfg.Settings.SinkDeviceId, paused = sinkPaused },
+            sink = new { id = sinkId, name = sinkName, available = AppRouting.Available, owning, fixedId = cfg.Settings.SinkDeviceId, paused = sinkPaused },
             outputs = outs, bands = AppDsp.Bands,
         }, Store.Json);
         // Identical state is not sent again.
@@ -1170,7 +1170,7 @@ public sealed class AudioEngine : IMMNotificationClient, IDisposable
         // Both values are cleared, so a second call does nothing.
         mutedSink = null;
         try
-        { if (id is not null) AppRouting.SetDefaultDevice(id); restoreId = null; System.IO.File.Delete(RestoreFile); }
+        { if (id is not null) AppRouting.SetDefaultDevice(id); restoreId = null; File.Delete(RestoreFile); }
         catch { }
     }
 

@@ -54,7 +54,7 @@ internal sealed class DeviceOutput : IWaveProvider, IDisposable
         int n = frames * channels;
         if (scratch.Length < n) scratch = new float[n];
         // Mixing starts from silence, so with no routes the device plays zeros.
-        System.Array.Clear(scratch, 0, n);
+        Array.Clear(scratch, 0, n);
         foreach (var r in routes) r.MixInto(scratch, frames, channels, rate);
         Buffer.BlockCopy(scratch, 0, buffer, offset, n * 4);
         if (n * 4 < count) Array.Clear(buffer, offset + n * 4, count - n * 4);

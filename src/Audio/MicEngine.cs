@@ -39,7 +39,7 @@ internal sealed class MicEngine : IDisposable
     public event Action<string>? Levels;
     public event Action<MicSettings>? Save;
     public event Action<bool>? MuteChanged;
-    public Func<string?> HearDevice = () => null!;
+    public Func<string?> HearDevice = () => null;
 
     private readonly object gate = new();
 
@@ -285,7 +285,7 @@ internal sealed class MicEngine : IDisposable
             try
             {
                 device = want; deviceId = want.ID;
-                capture = new WasapiCapture(want, true, 10) { };
+                capture = new WasapiCapture(want, true, 10);
                 format = capture.WaveFormat;
                 chain = new MicChain(format.SampleRate);
                 chain.Configure(cfg);
