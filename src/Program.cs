@@ -28,7 +28,7 @@ static class Program
             runner.Join();
             return code;
         }
-        // Update launcher mode: when run from the install dir with --guard <pid>, first wait
+        // Crash guard mode: when run from the install dir with --guard <pid>, first wait
         // for the running instance to quit (so it can save its state while the volumes are
         // still restored), then clean up. Runs before AcquireSingleInstance on purpose -
         // the mutex would otherwise make it bail out immediately.
